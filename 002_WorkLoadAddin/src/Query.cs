@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
+using TypicalWorkloadOnServer;
 
 namespace WorkLoadAddin {
     
@@ -78,7 +79,7 @@ namespace WorkLoadAddin {
             string where = "";
 
             try {
-                using (DB db = new DB()) {
+                using (Database db = new Database()) {
 
                     // Connect k databázi
                     db.Connect(LBO_Query.ConnectionString);
@@ -215,7 +216,7 @@ namespace WorkLoadAddin {
             dt = new DataTable();
             try
             {
-                using (DB db = new DB())
+                using (Database db = new Database())
                 {
 
                     // Connect k databázi
@@ -253,7 +254,7 @@ namespace WorkLoadAddin {
 
             try {
                 // @desc Vytvoření objektu ze SQL dotazu
-             using (DB db = new DB()) {
+             using (Database db = new Database()) {
 
                     // Connect k databázi
                     db.Connect(LBO_Query.ConnectionString);

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
+using TypicalWorkloadOnServer;
 
 
 namespace WorkLoadAddin {
@@ -58,7 +59,7 @@ namespace WorkLoadAddin {
             string where = "";
 
             try {
-                using (DB db = new DB()) {
+                using (Database db = new Database()) {
 
                     // Connect k databázi
                     db.Connect(LBO_Query.ConnectionString);
@@ -152,7 +153,7 @@ namespace WorkLoadAddin {
             
             try {
                 // @desc Vytvoření objektu ze SQL dotazu
-                using (DB db = new DB()) {
+                using (Database db = new Database()) {
 
                     // Connect k databázi
                     db.Connect(LBO_Query.ConnectionString);

@@ -23,7 +23,7 @@ namespace ParametrizedQuery
     /// Blok kodu obsahuje obsluhu Pripojovani k DB a obecne metody pro praci s daty.
     /// Tedy dokud je kod spojen s priklady dat a dotazu, jde pouze o helper.
     /// </summary>
-    public class Database : IDisposable
+    public partial class Database : IDisposable
     {
         string connectionString = null;
         SqlConnection connection = null;

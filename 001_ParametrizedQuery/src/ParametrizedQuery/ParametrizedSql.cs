@@ -339,7 +339,7 @@ namespace ParametrizedQuery
                 }
 
                 // Values inside of interval are removed
-                if (eMode == EEditMode.IN_MODE && st.TokenType != TTokenType.ttcomma)
+                if (eMode == EEditMode.IN_MODE && st.TokenType != TTokenType.ttleftparenthesis)
                 { 
                     st.AsText = ""; }
             }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using ParametrizedQuery;
 using System.Data;
+using System.Configuration;
 
 namespace TypicalWorkloadOnServer
 {
@@ -15,6 +16,14 @@ namespace TypicalWorkloadOnServer
     public class LBO_Query
     {
         public Query query;
+
+        /// <summary>
+        /// Connection string of TypicalWorkloadDB from the application configuration, the database that Param reaches
+        /// </summary>
+        public static string ConnectionString
+        {
+            get { return ConfigurationManager.ConnectionStrings[ConnectionStringType.TypicalWorkloadDB.ToString()].ConnectionString; }
+        }
 
         public LBO_Query()
         {
