@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Linq;
+using TypicalWorkloadOnServer;
+using Xunit;
+
+namespace WorkloadTests
+{
+    [Collection("stand-in")]
+    public class AddinTests
+    {
+        [Fact]
+        public void AddinQuerySavesUpdatesAndLoadsBack()
+        {
+            WorkLoadAddin.Query query = new WorkLoadAddin.Query { Text = "SELECT T0.A FROM ADDIN T0 WHERE T0.A = @VAR1 AND T0.B = @VAR2", UsedCount = 1, ParametersCount = 2, Type = "dql" };
+            WorkLoadAddin.QueryParam group = new WorkLoadAddin.QueryParam();
+            group.Params.Add(new Param { Value = "5", Order = 1 });
+            group.Params.Add(new Param { Value = "'x'", Order = 2 });
+            query.QueryParams.Add(group);
+            Assert.Equal("", query.SaveWithQueryParam().ToString());
+
+            WorkLoadAddin.Query.Load(out List<WorkLoadAddin.Query> loaded, query.QuerID);
+            loaded[0].UsedCount = 3;
+            Assert.Equal("", loaded[0].SaveWithQueryParam().ToString());
+
+            Assert.Equal("", WorkLoadAddin.Query.LoadWithQueryParam(out loaded, Text: query.Text).ToString());
+            WorkLoadAddin.Query back = Assert.Single(loaded);
+            Assert.Equal((query.QuerID, 3), (back.QuerID, back.UsedCount));
+            Assert.Equal(new[] { "5", "'x'" }, Assert.Single(back.QueryParams).Params.Select(p => p.Value));
+        }
+    }
+}
