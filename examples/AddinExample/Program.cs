@@ -22,6 +22,10 @@ namespace AddinExample
             Console.WriteLine("saved QuerID {0}", query.QuerID);
 
             Report("load", WorkLoadAddin.Query.Load(out List<WorkLoadAddin.Query> loaded, query.QuerID));
+            if (loaded == null || loaded.Count == 0)
+            {
+                return 1;
+            }
             WorkLoadAddin.Query stored = loaded[0];
             stored.UsedCount++;
             Report("save again", stored.SaveWithQueryParam());

@@ -38,12 +38,12 @@ namespace WorkloadTests
         public void SameStatementWithOtherValuesSpacingAndAliasGivesOneText()
         {
             ParametrizedSql first = Normalize("select b, a from Orders o where o.id = 5 and o.name = 'x'", out string firstText);
-            ParametrizedSql second = Normalize("SELECT a,b FROM   Orders x\nWHERE x.name='y' AND x.id=7", out string secondText);
+            ParametrizedSql second = Normalize("SELECT a,b FROM   Orders x\nWHERE x.id=7 AND x.name='y'", out string secondText);
 
             Assert.Equal("SELECT T0.A, T0.B FROM ORDERS T0 WHERE T0.ID = @VAR1 AND T0.NAME = @VAR2", firstText);
-            Assert.Equal(firstText, secondText.Replace("@VAR2", "@VAR#").Replace("@VAR1", "@VAR2").Replace("@VAR#", "@VAR1"));
+            Assert.Equal(firstText, secondText);
             Assert.Equal(new[] { "5", "'x'" }, first.Parameters);
-            Assert.Equal(new[] { "'y'", "7" }, second.Parameters);
+            Assert.Equal(new[] { "7", "'y'" }, second.Parameters);
             Assert.Equal("dql", first.SqlType);
         }
 

@@ -35,7 +35,7 @@ namespace ParametrizedQuery
         /// <returns>Reference to SQL transaction object.</returns>
         public SqlTransaction BeginTransaction()
         {
-            // Connect must be called before this, or connection is null and the call throws.
+            // Connect must be called before this, or the connection is not open and the call throws.
             transaction = connection.BeginTransaction();
             return transaction;
         }
