@@ -95,31 +95,15 @@ namespace SqlServerStandIn
                             runner?.Rollback();
                         }
                         TokenWriter response = new TokenWriter();
-                        switch (type)
+                        try
                         {
-                            case 0x12:
-                                PreLogin(response);
-                                break;
-                            case 0x10:
-                                runner = Login(message, response);
-                                break;
-                            case 0x01:
-                                runner.Run(Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)),
-                                    new Dictionary<string, SqlRunner.Variable>(), response, false);
-                                break;
-                            case 0x03:
-                                Rpc(message, runner, response);
-                                break;
-                            case 0x0E:
-                                Transaction(message, runner, response);
-                                break;
-                            case 0x06:
-                                response.Done(0xFD, 0x20, 0);
-                                break;
-                            default:
-                                response.Error("The stand-in does not serve TDS message type " + type);
-                                response.Done(0xFD, 0x02, 0);
-                                break;
+                            runner = Handle(type, message, runner, response);
+                        }
+                        catch (Exception ex) when (!(ex is IOException))
+                        {
+                            response = new TokenWriter();
+                            response.Error(ex.Message);
+                            response.Done(0xFD, 0x02, 0);
                         }
                         WriteMessage(stream, response.ToArray());
                     }
@@ -133,6 +117,37 @@ namespace SqlServerStandIn
             {
                 runner?.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Answers one message; gives the session's runner, which a login makes.
+        /// </summary>
+        SqlRunner Handle(byte type, byte[] message, SqlRunner runner, TokenWriter response)
+        {
+            switch (type)
+            {
+                case 0x12:
+                    PreLogin(response);
+                    break;
+                case 0x10:
+                    return Login(message, response);
+                case 0x01:
+                    runner.Run(Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)),
+                        new Dictionary<string, SqlRunner.Variable>(), response, false);
+                    break;
+                case 0x03:
+                    Rpc(message, runner, response);
+                    break;
+                case 0x0E:
+                    Transaction(message, runner, response);
+                    break;
+                case 0x06:
+                    response.Done(0xFD, 0x20, 0);
+                    break;
+                default:
+                    throw new NotSupportedException("The stand-in does not serve TDS message type " + type);
+            }
+            return runner;
         }
 
         static byte[] ReadMessage(Stream stream, out byte type, out bool reset)
@@ -258,14 +273,11 @@ namespace SqlServerStandIn
             List<SqlRunner.Variable> parameters = new List<SqlRunner.Variable>();
             while (!reader.AtEnd)
             {
-                SqlRunner.Variable variable = reader.Parameter();
-                parameters.Add(variable);
+                parameters.Add(reader.Parameter());
             }
             if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || parameters.Count == 0)
             {
-                response.Error("The stand-in serves only sp_executesql, not " + procedure);
-                response.Done(0xFE, 0x02, 0);
-                return;
+                throw new NotSupportedException("The stand-in serves only sp_executesql, not " + procedure);
             }
             for (int i = 2; i < parameters.Count; i++)
             {
@@ -292,32 +304,24 @@ namespace SqlServerStandIn
         {
             int request = BitConverter.ToUInt16(message, HeadersLength(message));
             byte[] descriptor = BitConverter.GetBytes(1L);
-            try
+            switch (request)
             {
-                switch (request)
-                {
-                    case 5:
-                        runner.Begin();
-                        response.EnvChange(8, TokenWriter.BVarByte(descriptor), TokenWriter.BVarByte(new byte[0]));
-                        break;
-                    case 7:
-                        runner.Commit();
-                        response.EnvChange(9, TokenWriter.BVarByte(new byte[0]), TokenWriter.BVarByte(descriptor));
-                        break;
-                    case 8:
-                        runner.Rollback();
-                        response.EnvChange(10, TokenWriter.BVarByte(new byte[0]), TokenWriter.BVarByte(descriptor));
-                        break;
-                    default:
-                        throw new NotSupportedException("transaction request " + request);
-                }
-                response.Done(0xFD, 0, 0);
+                case 5:
+                    runner.Begin();
+                    response.EnvChange(8, TokenWriter.BVarByte(descriptor), TokenWriter.BVarByte(new byte[0]));
+                    break;
+                case 7:
+                    runner.Commit();
+                    response.EnvChange(9, TokenWriter.BVarByte(new byte[0]), TokenWriter.BVarByte(descriptor));
+                    break;
+                case 8:
+                    runner.Rollback();
+                    response.EnvChange(10, TokenWriter.BVarByte(new byte[0]), TokenWriter.BVarByte(descriptor));
+                    break;
+                default:
+                    throw new NotSupportedException("The stand-in does not serve transaction request " + request);
             }
-            catch (Exception ex)
-            {
-                response.Error(ex.Message);
-                response.Done(0xFD, 0x02, 0);
-            }
+            response.Done(0xFD, 0, 0);
         }
     }
 }
