@@ -135,7 +135,6 @@ namespace SqlServerStandIn
                     return Math.Max(reader.RecordsAffected, 0);
                 }
                 List<object[]> rows = new List<object[]>();
-                string[] declared = new string[reader.FieldCount];
                 while (reader.Read())
                 {
                     object[] row = new object[reader.FieldCount];
@@ -226,6 +225,7 @@ namespace SqlServerStandIn
                 string text = tokens[i].Text;
                 string upper = text.ToUpperInvariant();
                 int next = NextToken(tokens, i, last);
+                int afterNext = next > 0 ? NextToken(tokens, next, last) : -1;
                 if (tokens[i].TokenType == Sd.TSqlTokenType.Variable)
                 {
                     sql.Append(text.ToLowerInvariant());
@@ -234,17 +234,16 @@ namespace SqlServerStandIn
                 {
                     sql.Append("last_insert_rowid");
                 }
-                else if (upper == "INFORMATION_SCHEMA" && next > 0 && tokens[next].Text == "." && NextToken(tokens, next, last) > 0 &&
-                         tokens[NextToken(tokens, next, last)].Text.Equals("COLUMNS", StringComparison.OrdinalIgnoreCase))
+                else if (upper == "INFORMATION_SCHEMA" && next > 0 && tokens[next].Text == "." && afterNext > 0 &&
+                         tokens[afterNext].Text.Equals("COLUMNS", StringComparison.OrdinalIgnoreCase))
                 {
                     sql.Append(InformationSchemaColumns);
-                    i = NextToken(tokens, next, last);
+                    i = afterNext;
                 }
                 else if (createTable && upper == "INT" && next > 0 && tokens[next].Text.Equals("IDENTITY", StringComparison.OrdinalIgnoreCase))
                 {
                     sql.Append("INTEGER");
-                    int after = NextToken(tokens, next, last);
-                    i = after > 0 && tokens[after].TokenType == Sd.TSqlTokenType.LeftParenthesis ? Closing(tokens, next, last) : next;
+                    i = afterNext > 0 && tokens[afterNext].TokenType == Sd.TSqlTokenType.LeftParenthesis ? Closing(tokens, next, last) : next;
                 }
                 else if (createTable && CharacterTypes.Contains(upper))
                 {
