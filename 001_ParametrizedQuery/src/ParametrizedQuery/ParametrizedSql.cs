@@ -325,13 +325,13 @@ namespace ParametrizedQuery
                     }
                 }
 
-                // NULL in normal mode becomes a parameter but adds no entry to Parameters, so
-                // Parameters.Count can be less than RealParametersCount.
+                // NULL in normal mode becomes a parameter and adds its text to Parameters, as a
+                // number or a string does.
                 if (st.TokenType == TTokenType.ttlexnull)
                 {
                     if (eMode == EEditMode.NORMAL_MODE)
                     {
-
+                        mParameters.Add(st.AsText);
                         st.AsText = "@var" + index;
                         st.TokenType = TTokenType.ttinsert;
                         index++;
