@@ -25,7 +25,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Makes the catalog anew and runs the T-SQL script into it, batch by batch (GO parts them).
+        /// Makes the catalog anew and runs the T-SQL script into it (ScriptDom parts its GO batches).
         /// </summary>
         public void CreateCatalog(string catalog, string script)
         {
@@ -36,14 +36,7 @@ namespace SqlServerStandIn
             }
             using (SqlRunner runner = new SqlRunner(mFolder, catalog))
             {
-                foreach (string batch in System.Text.RegularExpressions.Regex.Split(script, @"^\s*GO\s*$",
-                    System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-                {
-                    if (batch.Trim().Length > 0)
-                    {
-                        runner.Run(batch, new Dictionary<string, SqlRunner.Variable>(), new TokenWriter(), false);
-                    }
-                }
+                runner.Run(script, new Dictionary<string, SqlRunner.Variable>(), new TokenWriter(), false);
             }
         }
 

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using ParametrizedQuery;
 using TypicalWorkloadOnServer;
 using Xunit;
@@ -136,10 +135,7 @@ namespace WorkloadTests
             }
             finally
             {
-                foreach (string batch in Regex.Split(StandInFixture.Schema, @"^\s*GO\s*$", RegexOptions.Multiline))
-                {
-                    StandInFixture.Scalar(batch);
-                }
+                StandInFixture.Scalar(StandInFixture.Schema);
             }
         }
     }
