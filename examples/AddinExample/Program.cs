@@ -44,8 +44,9 @@ namespace AddinExample
                 Console.WriteLine("query {0} with its values:", q.QuerID);
                 foreach (WorkLoadAddin.QueryParam qp in q.QueryParams)
                 {
-                    Console.WriteLine("  group {0}: {1}", qp.QuerParID, string.Join(", ", qp.Params.OrderBy(p => p.Order).Select(p => p.Value)));
-                    record.Parameters.Add(qp.Params.OrderBy(p => p.Order).Select(p => p.Value).ToList());
+                    List<string> values = qp.Params.OrderBy(p => p.Order).Select(p => p.Value).ToList();
+                    Console.WriteLine("  group {0}: {1}", qp.QuerParID, string.Join(", ", values));
+                    record.Parameters.Add(values);
                 }
             }
             Console.WriteLine("values 5, 'x' recorded: {0}", record.IsListOfValExists(new List<string> { "5", "'x'" }));

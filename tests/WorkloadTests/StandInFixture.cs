@@ -10,20 +10,17 @@ namespace WorkloadTests
 {
     /// <summary>
     /// Starts the SQL Server stand-in at the port of App.config, with the TypicalWorkloadDB schema
-    /// and two tables of its own in TableDefinitionDB.
+    /// and the host example's sample tables in TableDefinitionDB.
     /// </summary>
     public sealed class StandInFixture : IDisposable
     {
-        public const string TableDefinitions =
-            "CREATE TABLE Customers (id INT IDENTITY(1,1) PRIMARY KEY, name VARCHAR(100));\n" +
-            "CREATE TABLE Orders (id INT IDENTITY(1,1) PRIMARY KEY, name VARCHAR(100), total INT, customer_id INT);";
         readonly TdsServer mServer;
 
         public StandInFixture()
         {
             mServer = new TdsServer(14351, Path.Combine(Path.GetTempPath(), "workload-tests-" + Guid.NewGuid().ToString("N")));
             mServer.CreateCatalog("TypicalWorkloadDB", Schema);
-            mServer.CreateCatalog("TableDefinitionDB", TableDefinitions);
+            mServer.CreateCatalog("TableDefinitionDB", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "TableDefinitionDB.sql")));
             mServer.Start();
         }
 
