@@ -13,7 +13,7 @@ namespace SqlServerStandIn
         /// SQL_Latin1_General_CP1_CI_AS: LCID 0x0409, case-insensitive, sort id 52.
         /// </summary>
         public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        static readonly DateTime Epoch = new DateTime(1900, 1, 1);
+        internal static readonly DateTime Epoch = new DateTime(1900, 1, 1);
         readonly MemoryStream mStream = new MemoryStream();
 
         public byte[] ToArray()
@@ -335,7 +335,7 @@ namespace SqlServerStandIn
                 case 0x6D:
                     return bytes.Length == 4 ? BitConverter.ToSingle(bytes, 0) : BitConverter.ToDouble(bytes, 0);
                 case 0x6F:
-                    DateTime day = new DateTime(1900, 1, 1).AddDays(bytes.Length == 8 ? BitConverter.ToInt32(bytes, 0) : BitConverter.ToUInt16(bytes, 0));
+                    DateTime day = TokenWriter.Epoch.AddDays(bytes.Length == 8 ? BitConverter.ToInt32(bytes, 0) : BitConverter.ToUInt16(bytes, 0));
                     return bytes.Length == 8 ? day.AddMilliseconds(Math.Round(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0))
                         : day.AddMinutes(BitConverter.ToUInt16(bytes, 2));
                 default:
