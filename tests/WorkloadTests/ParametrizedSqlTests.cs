@@ -62,6 +62,11 @@ namespace WorkloadTests
 
             Assert.Equal("SELECT T0.ID FROM ORDERS T0 WHERE T0.ID = @VAR4 AND T0.NAME = @VAR3 OR " +
                          "T0.TOTAL > (SELECT MAX (T1.TOTAL) FROM ORDERS T1 WHERE T1.ID = @VAR2 AND T1.NAME = @VAR1)", text);
+
+            Normalize("SELECT id FROM Orders WHERE name = 'a' AND id = 1 OR total = 3 AND customer_id = 4 OR id = 9", out text);
+
+            Assert.Equal("SELECT T0.ID FROM ORDERS T0 WHERE T0.CUSTOMER_ID = @VAR4 AND T0.TOTAL = @VAR3 OR " +
+                         "T0.ID = @VAR2 AND T0.NAME = @VAR1 OR T0.ID = @VAR5", text);
         }
 
         [Fact]

@@ -499,7 +499,7 @@ namespace ParametrizedQuery
         /// <summary>
         /// Builds the tree bottom-up. Nodes of the same operator are merged into one item list;
         /// where the operator changes, the lower list is joined into a single string. Merged nodes
-        /// are detached from their parents.
+        /// are detached from their parents, and so is a node whose two children were built.
         /// </summary>
         private WhereConditionBuilder Pruchod2(int indent, TreeNode<TLzCustomExpression> node)
         {
@@ -684,14 +684,14 @@ namespace ParametrizedQuery
                 }
             }
 
-                if (node.Children.Count == 2)
+                if (leftAlignment != null && rightAlignment != null)
                 {
 
                     WhereConditionBuilder temp = new WhereConditionBuilder();
                     temp.Typ = node.Type;
-                    // Children of the same type are merged flat; otherwise each is first joined
-                    // into a single string.
-                    if(leftAlignment.Typ == rightAlignment.Typ)
+                    // Children of the node's own type are merged flat; otherwise each is first
+                    // joined into a single string.
+                    if(leftAlignment.Typ == node.Type && rightAlignment.Typ == node.Type)
 
                     { 
                     temp.Items.AddRange(leftAlignment.Items);
@@ -703,6 +703,20 @@ namespace ParametrizedQuery
                         temp.Items.AddRange(BuildCondition(rightAlignment).Items);
                     }
                     temp.Items.Sort(IsFirstStrLower);
+                    // The node is unlinked from its parent, as a merged node is, so the parent does
+                    // not take its operands a second time.
+                    if (node.Parent != null)
+                    {
+                        if (node.Parent.Value.lexpr != null && node.Parent.Value.lexpr.Tag == node.ID)
+                        {
+                            node.Parent.Value.lexpr = null;
+                        }
+                        if (node.Parent.Value.rexpr != null && node.Parent.Value.rexpr.Tag == node.ID)
+                        {
+                            node.Parent.Value.rexpr = null;
+                        }
+                        node.Parent.RemoveChildByID(node.ID);
+                    }
                     return temp;
                 }
 
