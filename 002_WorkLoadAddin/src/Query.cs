@@ -342,13 +342,13 @@ namespace WorkLoadAddin {
         public StringBuilder SaveWithQueryParam() {
             StringBuilder chyba = new StringBuilder();
             
-            // Children are saved even when the parent save failed. In that case they get QuerID
-            // Int32.MinValue, which is stored as NULL.
+            // Children are saved only once this query has its key, so a failed insert leaves no
+            // child without its parent.
             StringBuilder res = Save();
             if (res.Length > 0)
                 chyba.AppendLine(res.ToString());
 
-            if (QueryParams != null) {
+            if (QueryParams != null && QuerID != Int32.MinValue) {
                 foreach (QueryParam qp in QueryParams) {
                     // Every child is relinked to this query's key before it is saved, replacing
                     // whatever QuerID it held.

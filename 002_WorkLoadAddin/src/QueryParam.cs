@@ -215,12 +215,12 @@ namespace WorkLoadAddin {
         public StringBuilder SaveWithParams() {
             StringBuilder chyba = new StringBuilder();
             
-            // Params are saved even when this save failed, each relinked to the current QuerParID.
+            // Params are saved only once this record has its key, each relinked to that QuerParID.
             StringBuilder res = Save();
             if (res.Length > 0)
                 chyba.AppendLine(res.ToString());
 
-            if (Params != null) {
+            if (Params != null && QuerParID != Int32.MinValue) {
                 foreach (Param p in Params) {
                     p.QuerParID = QuerParID;
                     res = p.Save();

@@ -27,5 +27,17 @@ namespace WorkloadTests
             Assert.Equal((query.QuerID, 3), (back.QuerID, back.UsedCount));
             Assert.Equal(new[] { "5", "'x'" }, Assert.Single(back.QueryParams).Params.Select(p => p.Value));
         }
+
+        [Fact]
+        public void AddinQueryWhoseInsertFailsSavesNoGroup()
+        {
+            WorkLoadAddin.Query query = new WorkLoadAddin.Query();
+            query.QueryParams.Add(new WorkLoadAddin.QueryParam());
+            object before = StandInFixture.Scalar("SELECT COUNT(*) FROM TB_QueryParam");
+
+            Assert.Contains("INSERT", query.SaveWithQueryParam().ToString());
+
+            Assert.Equal(before, StandInFixture.Scalar("SELECT COUNT(*) FROM TB_QueryParam"));
+        }
     }
 }

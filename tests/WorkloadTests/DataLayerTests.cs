@@ -41,6 +41,16 @@ namespace WorkloadTests
         }
 
         [Fact]
+        public void QueryWhoseInsertFailsSavesNoGroup()
+        {
+            object before = StandInFixture.Scalar("SELECT COUNT(*) FROM TB_QueryParam");
+
+            Assert.Contains("INSERT", NewQuery(null, "1").SaveWithQueryParam().ToString());
+
+            Assert.Equal(before, StandInFixture.Scalar("SELECT COUNT(*) FROM TB_QueryParam"));
+        }
+
+        [Fact]
         public void SavingOneTextTwiceCountsItAndImportAddsARow()
         {
             const string text = "SELECT T0.A FROM COUNTED T0 WHERE T0.A = @VAR1";

@@ -348,13 +348,13 @@ namespace TypicalWorkloadOnServer
                 sb.AppendLine(sbTemp.ToString());
             }
 
-            if (QueryParams != null)
+            // The groups are saved only once the query has its ID, so an insert that failed
+            // leaves no group without its query.
+            if (QueryParams != null && QuerID != int.MinValue)
             {
                 foreach (QueryParam qp in QueryParams)
                 {
-                    // Every group is pointed at this query's ID before saving. If Save failed on
-                    // insert, that ID is still int.MinValue and the groups are written with a NULL
-                    // QuerID.
+                    // Every group is pointed at this query's ID before saving.
                     qp.QuerID = QuerID;
                     sbTemp = qp.SaveWithParams();
                     if (sbTemp.Length > 0)

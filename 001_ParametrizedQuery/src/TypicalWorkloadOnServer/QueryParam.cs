@@ -229,7 +229,9 @@ namespace TypicalWorkloadOnServer
                 sb.AppendLine(sbTemp.ToString());
             }
 
-            if (Params != null)
+            // The values are saved only once the group has its ID, so an insert that failed
+            // leaves no value without its group.
+            if (Params != null && QuerParID != int.MinValue)
             {
                 foreach (Param p in Params)
                 {
