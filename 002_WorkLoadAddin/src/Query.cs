@@ -145,9 +145,10 @@ namespace WorkLoadAddin {
                         Query q = new Query();
                         q.QuerID = rdr.GetInt32(0);
                         // GetString and GetDateTime throw on NULL, so Text and Created must never
-                        // be NULL in TB_Query. Type is the only column checked for DBNull here.
+                        // be NULL in TB_Query. A NULL UsedCount reads back as Int32.MinValue, and a
+                        // NULL Type as null.
                         q.Text = rdr.GetString(1);
-                        q.UsedCount = rdr.GetInt32(2);
+                        q.UsedCount = Utils.SafeIntFromObj(rdr.GetValue(2));
                         q.Created = rdr.GetDateTime(3);
                         q.Type = (rdr.GetValue(4) == DBNull.Value)?null:rdr.GetString(4);
                         q.ParametersCount = rdr.GetInt32(5);

@@ -29,6 +29,19 @@ namespace WorkloadTests
         }
 
         [Fact]
+        public void QuerySavedWithoutCountLoadsAndCountsOnServer()
+        {
+            WorkLoadAddin.Query query = new WorkLoadAddin.Query { Text = "SELECT T0.A FROM UNCOUNTED T0" };
+            Assert.Equal("", query.Save().ToString());
+
+            Assert.Equal("", WorkLoadAddin.Query.Load(out List<WorkLoadAddin.Query> loaded, query.QuerID).ToString());
+            Assert.Equal(int.MinValue, Assert.Single(loaded).UsedCount);
+            Assert.Equal("", new LBO_Query { query = new Query { Text = query.Text } }.SaveWithParams().ToString());
+            Query.Load(out List<Query> counted, query.QuerID);
+            Assert.Equal(1, Assert.Single(counted).UsedCount);
+        }
+
+        [Fact]
         public void AddinQueryWhoseInsertFailsSavesNoGroup()
         {
             WorkLoadAddin.Query query = new WorkLoadAddin.Query();

@@ -53,8 +53,8 @@ namespace TypicalWorkloadOnServer
                 // Pokud Load vrati neco jako exist, tak si nactu do Query stavajici dotaz z DB a provedu jeho update
                 query.CopyFrom(queries[0]);
                 // The counter is taken from the stored row, so a query used 3 times is saved with
-                // 4.
-                query.UsedCount = queries[0].UsedCount+1;
+                // 4; a count stored as NULL counts as 0.
+                query.UsedCount = Math.Max(queries[0].UsedCount, 0)+1;
                 sbTemp = query.SaveWithQueryParam();
                 if (sbTemp.Length > 0)
                 {

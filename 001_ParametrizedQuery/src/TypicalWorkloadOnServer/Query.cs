@@ -144,17 +144,17 @@ namespace TypicalWorkloadOnServer
 
                     Queries = new List<Query>();
                     // Reading by ordinal depends on the column order in SQL_QUERY_SELECT. Text,
-                    // UsedCount, Created and parametersCount are read without a DBNull check, so a
-                    // NULL in any of them throws and the whole load is reported as an error.
+                    // Created and parametersCount are read without a DBNull check, so a NULL in any
+                    // of them throws and the whole load is reported as an error. A NULL UsedCount
+                    // reads back as int.MinValue, the "not set" value that Save writes as NULL.
                     while (reader.Read())
                     {
                         Query newItem = new Query();
                         newItem.QuerID = reader.GetInt32(0);
                         newItem.Text = reader.GetString(1);
-                        newItem.UsedCount = reader.GetInt32(2);
+                        newItem.UsedCount = Utils.SafeIntFromObj(reader.GetValue(2));
                         newItem.Created = reader.GetDateTime(3);
-                        // Type is the only column read with a DBNull check and becomes null when
-                        // the column holds NULL.
+                        // Type becomes null when the column holds NULL.
                         newItem.Type = reader.GetValue(4)==DBNull.Value?null:reader.GetString(4);
                         newItem.ParametersCount = reader.GetInt32(5);
                         Queries.Add(newItem);
