@@ -85,6 +85,7 @@ namespace WorkloadTests
         [InlineData("SELECT TOP (5) id FROM Orders", "SELECT TOP (@VAR1) T0.ID FROM ORDERS T0", "5", 1)]
         [InlineData("SELECT id FROM Orders WHERE total = -5", "SELECT T0.ID FROM ORDERS T0 WHERE T0.TOTAL = @VAR1", " -5", 1)]
         [InlineData("SELECT id FROM Orders WHERE total = 5 - 3", "SELECT T0.ID FROM ORDERS T0 WHERE T0.TOTAL = @VAR1 - @VAR2", "5|3", 2)]
+        [InlineData("SELECT id FROM Orders WHERE (total - 5) - 3 > 0", "SELECT T0.ID FROM ORDERS T0 WHERE (T0.TOTAL - @VAR1) - @VAR2 > @VAR3", "5|3|0", 3)]
         [InlineData("SELECT id FROM Orders WHERE name = NULL AND id = 5", "SELECT T0.ID FROM ORDERS T0 WHERE T0.ID = @VAR2 AND T0.NAME = @VAR1", "NULL|5", 2)]
         [InlineData("SELECT id FROM Orders WHERE name IS NULL", "SELECT T0.ID FROM ORDERS T0 WHERE T0.NAME IS NULL", "", 0)]
         [InlineData("SELECT CAST(total AS varchar(10)) FROM Orders WHERE id = 1", "SELECT CAST (T0.TOTAL AS VARCHAR (10)) FROM ORDERS T0 WHERE T0.ID = @VAR1", "1", 1)]

@@ -189,7 +189,9 @@ namespace ParametrizedQuery
                         }
 
                         else if (sourceToken.TokenType == TTokenType.ttnumber ||
-                                 sourceToken.TokenType == TTokenType.ttinsert)
+                                 sourceToken.TokenType == TTokenType.ttinsert ||
+                                 sourceToken.TokenType == TTokenType.ttidentifier ||
+                                 sourceToken.TokenType == TTokenType.ttrightparenthesis)
 
                         {
                             state = 3;
