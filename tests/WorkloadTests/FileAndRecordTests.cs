@@ -18,6 +18,8 @@ namespace WorkloadTests
 
             Assert.True(UserDefinedCalls.FN_IsFileExists(Path.Combine(folder, "a.xel")));
             Assert.False(UserDefinedCalls.FN_IsFileExists(Path.Combine(folder, "missing.xel")));
+            Assert.False(UserDefinedCalls.FN_IsFileExists(Path.Combine(folder, "missing", "a.xel")));
+            Assert.False(UserDefinedCalls.FN_IsFileExists("a.xel"));
 
             UserDefinedCalls.PG_DeleteFile(Path.Combine(folder, "*.xel"));
             Assert.Equal(new[] { Path.Combine(folder, "keep.txt") }, Directory.GetFiles(folder));

@@ -99,6 +99,11 @@ namespace TypicalWorkloadOnServer
         [SqlFunction]
         public static bool FN_IsFileExists(string filePath)
         {
+            // A file whose folder is missing, or a bare name with no folder, does not exist.
+            if (!Directory.Exists(Path.GetDirectoryName(filePath)))
+            {
+                return false;
+            }
             string[] files = Directory.GetFiles(Path.GetDirectoryName(filePath), Path.GetFileName(filePath), SearchOption.TopDirectoryOnly);
             return files.Length > 0 ? true : false;
         }
