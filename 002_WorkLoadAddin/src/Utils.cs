@@ -105,7 +105,8 @@ namespace WorkLoadAddin
         // @return Pokud je text null, pak null, jinak stringovou reprezentaci honoty text
         public static object SafeStringFromObj(object text)
         {
-            if (text == null)
+            // DBNull, as a NULL column comes back, is null too.
+            if (text == null || text == DBNull.Value)
                 return null;
 
             return text.ToString();

@@ -97,6 +97,15 @@ namespace WorkloadTests
             Assert.Empty(columns);
         }
 
+        [Fact]
+        public void NullTextSurvivesARoundTrip()
+        {
+            object back = StandInFixture.Scalar("SELECT @Text", ("@Text", Utils.SafeDBVarchar(null)));
+
+            Assert.Null(Utils.SafeStringFromObj(back));
+            Assert.Null(WorkLoadAddin.Utils.SafeStringFromObj(back));
+        }
+
         static int Insert(Database db, string text)
         {
             SqlCommand command = db.CreateCommand("INSERT INTO TB_Query(Text, UsedCount) VALUES(@Text, 1)");

@@ -68,7 +68,8 @@ namespace TypicalWorkloadOnServer
         /// <returns>Text nebo null</returns>
         public static object SafeStringFromObj(object text)
         {
-            if (text == null)
+            // DBNull, as a NULL column comes back, is null too.
+            if (text == null || text == DBNull.Value)
             {
                 return null;
             }
