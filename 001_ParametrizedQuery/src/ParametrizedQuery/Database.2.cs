@@ -55,6 +55,7 @@ namespace ParametrizedQuery
             {
                 transaction.Commit();
             }
+            transaction = null;
         }
 
         /// <summary>
@@ -66,8 +67,9 @@ namespace ParametrizedQuery
         {
             SqlCommand command = new SqlCommand(commandText, connection);
             command.Connection = connection;
-             // Commands created after BeginTransaction are enlisted in the transaction. SqlClient
-             // requires this for commands run on a connection that has an open transaction.
+             // Commands created after BeginTransaction, until it ends, are enlisted in the
+             // transaction. SqlClient requires this for commands run on a connection that has an
+             // open transaction.
              if(transaction != null) command.Transaction = transaction;
             return command;
         }

@@ -43,6 +43,7 @@ namespace ParametrizedQuery
 		public void EndTransaction()
 		{
 			transaction.Commit();
+			transaction = null;
 			Close();
 		}/* Database.EndTransaction() */
 
@@ -52,6 +53,7 @@ namespace ParametrizedQuery
 		public void Rollback()
 		{
 			transaction.Rollback();
+			transaction = null;
 		}/* Database.Rollback() */
 
 		/// <summary>
