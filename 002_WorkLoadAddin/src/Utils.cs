@@ -37,9 +37,9 @@ namespace WorkLoadAddin
 
         public static void Debug_message(string debug_string)
         {
-            // The path is absolute and fixed, so this throws wherever that folder does not exist.
+            // The log goes to the user's temp folder, which every machine has.
             // Each entry ends with both "\n" and Environment.NewLine.
-            File.AppendAllText(@"C:\Users\Developer\Desktop\WorkLoadAddin\WorkLoadAddin\WorkLoadAddin\bin\debug.txt",
+            File.AppendAllText(Path.Combine(Path.GetTempPath(), "WorkLoadAddin_debug.txt"),
                 string.Format("{0} : {1} \n", DateTime.Now.ToString(), debug_string) + Environment.NewLine);
         }
 
