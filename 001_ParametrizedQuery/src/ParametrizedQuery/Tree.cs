@@ -103,7 +103,8 @@ namespace ParametrizedQuery
            {
                 if ( this.Children[i].ID == id)
                 {
-                   this.Children.Remove(this.Children[i]);
+                   // The Parent setter takes the node out of Children as well.
+                   this.Children[i].Parent = null;
                    break;
                 }
               
