@@ -40,7 +40,7 @@ namespace TypicalWorkloadOnServer
                         List<string> metadata = new List<string>();
                         ParametrizedSql parSqlStmt = new ParametrizedSql(sqlParser.SqlStatements[0]);
                         parSqlStmt.MakeSqlParametrized(ref metadata);                      
-                        FillTableColumns(metadata);       
+                        error = FillTableColumns(metadata).ToString();
                         converterStatement.SqlText.Text = parSqlStmt.SqlStmtParametrized.PreparedSqlText;
                         converterStatement.OnMetaDatabaseTableColumn -= new TOnMetaDatabaseTableColumn(parSqlStmt.metadataTableColumn);
                         converterStatement.OnMetaDatabaseTableColumn += new TOnMetaDatabaseTableColumn(parSqlStmt.metadataTableColumn);
