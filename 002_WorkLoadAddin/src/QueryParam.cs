@@ -162,8 +162,8 @@ namespace WorkLoadAddin {
                     SqlCommand cmd = db.CreateCommand("");
                     cmd.CommandType = CommandType.Text;
 
-                    // An update overwrites Created with the current time too, so Created holds the
-                    // time of the last save rather than the first.
+                    // An update sends Created back, so it keeps the time of the first save; an
+                    // insert keeps the time it stamps in Created.
                     if (QuerParID != Int32.MinValue) {
                         cmd.CommandText = SQL_QUERY_PARAM_UPDATE;
 
@@ -172,7 +172,7 @@ namespace WorkLoadAddin {
                         cmd.Parameters.Add(new SqlParameter("@QuerID", SqlDbType.Int));
                         cmd.Parameters["@QuerID"].Value = Utils.SafeDBInt(QuerID);
                         cmd.Parameters.Add(new SqlParameter("@Created", SqlDbType.DateTime));
-                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(DateTime.Now);
+                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(Created);
 
                         db.ExecuteNonQuery(cmd);
                     }
@@ -184,7 +184,8 @@ namespace WorkLoadAddin {
                         cmd.Parameters.Add(new SqlParameter("@QuerID", SqlDbType.Int));
                         cmd.Parameters["@QuerID"].Value = Utils.SafeDBInt(QuerID);
                         cmd.Parameters.Add(new SqlParameter("@Created", SqlDbType.DateTime));
-                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(DateTime.Now);
+                        Created = DateTime.Now;
+                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(Created);
 
                         db.ExecuteNonQuery(cmd);
 

@@ -180,10 +180,9 @@ namespace TypicalWorkloadOnServer
                         cmd.Parameters.Add(new SqlParameter("@QuerID", System.Data.SqlDbType.Int));
                         cmd.Parameters["@QuerID"].Value = Utils.SafeDBInt(QuerID);
                         cmd.Parameters.Add(new SqlParameter("@Created", System.Data.SqlDbType.DateTime));
-                        // Both branches stamp Created with the current time. On update this
-                        // overwrites the original creation time, and the object's Created field is
-                        // never sent.
-                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(DateTime.Now);
+                        // On update the object's Created is sent back, so the creation time stays;
+                        // an insert keeps the time it stamps in Created.
+                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(Created);
                         db.ExecuteNonQuery(cmd);
                     }
                     else
@@ -193,7 +192,8 @@ namespace TypicalWorkloadOnServer
                         cmd.Parameters.Add(new SqlParameter("@QuerID", System.Data.SqlDbType.Int));
                         cmd.Parameters["@QuerID"].Value = Utils.SafeDBInt(QuerID);
                         cmd.Parameters.Add(new SqlParameter("@Created", System.Data.SqlDbType.DateTime));
-                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(DateTime.Now);
+                        Created = DateTime.Now;
+                        cmd.Parameters["@Created"].Value = Utils.SafeDBDateTime(Created);
 
                         db.ExecuteNonQuery(cmd);
                         // The new key is stored so that SaveWithParams can attach the values to
