@@ -273,7 +273,7 @@ namespace ParametrizedQuery
                     continue;
                 }
 
-                // TOP values always become parameters: "TOP (5)" becomes "TOP (@var1)", and "TOP
+                // A TOP number always becomes a parameter: "TOP (5)" becomes "TOP (@var1)", and "TOP
                 // 5" is given parentheses, so both forms normalize to the same text.
                 if (eMode == EEditMode.TOP_MODE)
                 {
@@ -298,6 +298,12 @@ namespace ParametrizedQuery
                             nonConstValue.Clear();
                         }
                         continue;
+                    }
+                    // A TOP value that is not a number (a variable, an expression) stays as it is.
+                    if (st.TokenType != TTokenType.ttblank && st.TokenType != TTokenType.ttleftparenthesis)
+                    {
+                        eMode = EEditMode.NORMAL_MODE;
+                        nonConstValue.Clear();
                     }
                 }
                 else if (st.AsText.ToLower().Equals("in") && st.TokenType == TTokenType.ttkeyword)
@@ -796,8 +802,10 @@ namespace ParametrizedQuery
                 while ( true )
                     
                 {
+                    // p1 is out of letters and digits: it is lower unless p2 is out of them too,
+                    // when the whole strings decide, so both directions agree.
                     if (i + indentFake1 > p1.Length - 1)
-                        return -1;
+                        return p2.Skip(i + indentFake2).Any(c => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')) ? -1 : p1.CompareTo(p2);
                     
                     if (!( ( p1[i+indentFake1] >='a' && p1[i+indentFake1] <= 'z') || (p1[i+indentFake1] >='0' && p1[i+indentFake1] <= '9' )) )
                     {
