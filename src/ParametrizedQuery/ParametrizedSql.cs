@@ -423,9 +423,8 @@ namespace ParametrizedQuery
                 whereConditionBuilder1.Typ = pruchod2Result.Typ;
                 string str2 = "";
                 string separator = " AND ";
-                // 0x11 and 0x16 are compared directly with the operator type; 0x11 selects OR as
-                // the joiner, any other type joins with AND.
-                if (whereConditionBuilder1.Typ == 0x11)
+                // OR joins with OR, any other type joins with AND.
+                if (whereConditionBuilder1.Typ == (int)TLzOpType.loOr)
                 {
                     separator = " OR ";
                 }
@@ -438,7 +437,7 @@ namespace ParametrizedQuery
                 }
                 if (str2.Length > 0)
                 {
-                    if (pruchod2Result.Typ == 0x16)
+                    if (pruchod2Result.Typ == (int)TLzOpType.loNot)
                     {
                         whereConditionBuilder1.Items.Add("(" + str2.Substring(separator.Length) + ")");
                     }
@@ -618,7 +617,7 @@ namespace ParametrizedQuery
                             string str2 = "";
 
                             string separator = " AND ";
-                            if (temp.Typ == 0x11)
+                            if (temp.Typ == (int)TLzOpType.loOr)
                             {
                                 separator = " OR ";
                             }
@@ -745,7 +744,7 @@ namespace ParametrizedQuery
                 string str2 = "";
 
                 string separator = " AND ";
-                if (temp.Typ == 0x11)
+                if (temp.Typ == (int)TLzOpType.loOr)
                 {
                     separator = " OR ";
                 }
