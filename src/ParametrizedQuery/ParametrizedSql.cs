@@ -236,9 +236,9 @@ namespace ParametrizedQuery
                 TSourceToken st = SqlStmtParametrized.SourceTokenList[i];
                 // check for table
 
-                if (st.DBObjType == TDBObjType.ttObjTable && !tableList.Contains(st.AsText.ToString()))
+                if (st.DBObjType == TDBObjType.ttObjTable && !tableList.Contains(st.AsText))
                 {
-                    tableList.Add(st.AsText.ToString());
+                    tableList.Add(st.AsText);
                 }
                
                 // check if token is on blacklist
@@ -399,7 +399,7 @@ namespace ParametrizedQuery
                 // root.
                 mTree = new Tree<TLzCustomExpression>();
                 mMyTag = 1;
-                string text2 = "";
+                string whereText = "";
 
                 // -------  VYPOCET TAGU  --------------
 
@@ -419,12 +419,12 @@ namespace ParametrizedQuery
                 }
 
 
-                WhereConditionBuilder whereConditionBuilder1 = new WhereConditionBuilder();
-                whereConditionBuilder1.Typ = pruchod2Result.Typ;
-                string str2 = "";
+                WhereConditionBuilder orderedWhere = new WhereConditionBuilder();
+                orderedWhere.Typ = pruchod2Result.Typ;
+                string joinedItems = "";
                 string separator = " AND ";
                 // OR joins with OR, any other type joins with AND.
-                if (whereConditionBuilder1.Typ == (int)TLzOpType.loOr)
+                if (orderedWhere.Typ == (int)TLzOpType.loOr)
                 {
                     separator = " OR ";
                 }
@@ -433,27 +433,27 @@ namespace ParametrizedQuery
                 
                 foreach (string str in pruchod2Result.Items)
                 {
-                    str2 = str2 + separator + str;
+                    joinedItems = joinedItems + separator + str;
                 }
-                if (str2.Length > 0)
+                if (joinedItems.Length > 0)
                 {
                     if (pruchod2Result.Typ == (int)TLzOpType.loNot)
                     {
-                        whereConditionBuilder1.Items.Add("(" + str2.Substring(separator.Length) + ")");
+                        orderedWhere.Items.Add("(" + joinedItems.Substring(separator.Length) + ")");
                     }
                     else
                     {
-                        whereConditionBuilder1.Items.Add(str2.Substring(separator.Length));
+                        orderedWhere.Items.Add(joinedItems.Substring(separator.Length));
                     }
                 }
 
-                if (whereConditionBuilder1.Items.Count == 1)
+                if (orderedWhere.Items.Count == 1)
                 {
-                    text2 = whereConditionBuilder1.Items[0];
+                    whereText = orderedWhere.Items[0];
                 }
 
 
-                pSqlstmt.WhereClauseText = text2;
+                pSqlstmt.WhereClauseText = whereText;
 
 
             }
@@ -468,8 +468,7 @@ namespace ParametrizedQuery
         public void Walk(TLzCustomExpression exp)
         {
             
-            TLzCustomExpression row = exp as TLzCustomExpression;
-            row.Tag = mMyTag++;
+            exp.Tag = mMyTag++;
 
             if (mTree.Value == null )
             {
@@ -614,7 +613,7 @@ namespace ParametrizedQuery
                             
                             temp.Typ = leftAlignment.Typ;
                             
-                            string str2 = "";
+                            string joinedItems = "";
 
                             string separator = " AND ";
                             if (temp.Typ == (int)TLzOpType.loOr)
@@ -625,19 +624,19 @@ namespace ParametrizedQuery
                             leftAlignment.Items.Sort(IsFirstStrLower);
                             foreach (string str in leftAlignment.Items)
                             {
-                                str2 = str2 + separator + str;
+                                joinedItems = joinedItems + separator + str;
                             }
-                            if (str2.Length > 0)
+                            if (joinedItems.Length > 0)
                             {
                                 if (node.Type == (int) TLzOpType.loNot)
                                 {
-                                    temp.Items.Add("(" + str2.Substring(separator.Length) + ")");
+                                    temp.Items.Add("(" + joinedItems.Substring(separator.Length) + ")");
 
                                 }
 
                                 else
                                 {
-                                    temp.Items.Add(str2.Substring(separator.Length));
+                                    temp.Items.Add(joinedItems.Substring(separator.Length));
                                 }
                             }
 
@@ -741,7 +740,7 @@ namespace ParametrizedQuery
 
                 WhereConditionBuilder temp = new WhereConditionBuilder();
                 temp.Typ = condition.Typ;
-                string str2 = "";
+                string joinedItems = "";
 
                 string separator = " AND ";
                 if (temp.Typ == (int)TLzOpType.loOr)
@@ -752,19 +751,19 @@ namespace ParametrizedQuery
                 condition.Items.Sort(IsFirstStrLower);
                 foreach (string str in condition.Items)
                 {
-                    str2 = str2 + separator + str;
+                    joinedItems = joinedItems + separator + str;
                 }
-                if (str2.Length > 0)
+                if (joinedItems.Length > 0)
                 {
                     if (condition.Typ == (int)TLzOpType.loNot)
                     {
-                        temp.Items.Add("(" + str2.Substring(separator.Length) + ")");
+                        temp.Items.Add("(" + joinedItems.Substring(separator.Length) + ")");
                         
                     }
 
                     else
                     {
-                        temp.Items.Add(str2.Substring(separator.Length));
+                        temp.Items.Add(joinedItems.Substring(separator.Length));
                     }
                  }
 
