@@ -34,7 +34,6 @@ namespace TypicalWorkloadOnServer
                 int ret = sqlParser.Parse();
                 if (ret == 0)
                 {
-                    List<ParametrizedSql> myParametrizedSqlStatements = new List<ParametrizedSql>();
                     if (sqlParser.SqlStatements.Count() > 0)
                     {
                         List<string> metadata = new List<string>();
@@ -47,18 +46,17 @@ namespace TypicalWorkloadOnServer
                         converterStatement.Parse();
                         parSqlStmt.SqlStmtParametrized = converterStatement.SqlStatements[0];
                         parSqlStmt.MakeTableAliasNormalized();
-                        myParametrizedSqlStatements.Add(parSqlStmt);      
                         LBO_Query eqNew = new LBO_Query();
-                        eqNew.query.Text = myParametrizedSqlStatements[0].SqlStmtParametrized.PrettySql.ToUpper().Replace("\r\n", " ");
-                        eqNew.query.ParametersCount = myParametrizedSqlStatements[0].RealParametersCount;
-                        eqNew.query.Type = myParametrizedSqlStatements[0].SqlType;
+                        eqNew.query.Text = parSqlStmt.SqlStmtParametrized.PrettySql.ToUpper().Replace("\r\n", " ");
+                        eqNew.query.ParametersCount = parSqlStmt.RealParametersCount;
+                        eqNew.query.Type = parSqlStmt.SqlType;
                         //v tomto kroku odoslat dotaz
                         QueryParam newQueryParam = new QueryParam();
 
-                        for (int i = 0; i < myParametrizedSqlStatements[0].Parameters.Count; i++)
+                        for (int i = 0; i < parSqlStmt.Parameters.Count; i++)
                         {
                             Param newParam = new Param();
-                            newParam.Value = myParametrizedSqlStatements[0].Parameters[i].Replace("\r\n", " ");
+                            newParam.Value = parSqlStmt.Parameters[i].Replace("\r\n", " ");
                             newParam.Order = i + 1;
                             newQueryParam.Params.Add(newParam);
                         }
@@ -74,8 +72,6 @@ namespace TypicalWorkloadOnServer
                         {
                             error = "sucess";
                         }
-
-                        error = string.Format("{0}", error);//error query
                     }
                 }
                 else
@@ -87,7 +83,7 @@ namespace TypicalWorkloadOnServer
             }
             catch (Exception e)
             {   
-                    error = string.Format("{0}", e);
+                    error = e.ToString();
             }
         }
 
@@ -105,7 +101,7 @@ namespace TypicalWorkloadOnServer
                 return false;
             }
             string[] files = Directory.GetFiles(Path.GetDirectoryName(filePath), Path.GetFileName(filePath), SearchOption.TopDirectoryOnly);
-            return files.Length > 0 ? true : false;
+            return files.Length > 0;
         }
 
         /// <summary>
@@ -127,7 +123,7 @@ namespace TypicalWorkloadOnServer
         {
             TableColumnsDB tableColumnsRead = new TableColumnsDB();
             StringBuilder errorString = new StringBuilder();
-            StringBuilder errorStringThreadException = new StringBuilder();
+            StringBuilder columnReadErrors = new StringBuilder();
             List<string> columnsResult;
 
 
@@ -135,7 +131,7 @@ namespace TypicalWorkloadOnServer
             {
                 if (!ParametrizedSql.TableDict.IsTableExists(tableName))
                 {
-                    errorStringThreadException.Append(tableColumnsRead.GetTableColumns(tableName, out columnsResult));
+                    columnReadErrors.Append(tableColumnsRead.GetTableColumns(tableName, out columnsResult));
                     if (columnsResult.Count > 0)
                     {
                         ParametrizedSql.TableDict.AddTableWithColumns(tableName, columnsResult);
@@ -143,9 +139,9 @@ namespace TypicalWorkloadOnServer
                 }
             }
 
-            if (errorStringThreadException.Length > 0)
+            if (columnReadErrors.Length > 0)
             {
-                errorString.Append(errorStringThreadException);
+                errorString.Append(columnReadErrors);
             }
 
             return errorString;
