@@ -66,7 +66,6 @@ namespace ParametrizedQuery
         public SqlCommand CreateCommand(string commandText)
         {
             SqlCommand command = new SqlCommand(commandText, connection);
-            command.Connection = connection;
              // Commands created after BeginTransaction, until it ends, are enlisted in the
              // transaction. SqlClient requires this for commands run on a connection that has an
              // open transaction.

@@ -69,10 +69,6 @@ namespace ParametrizedQuery
 			{
 				retValue = (int)command.ExecuteScalar();
 			}
-			catch (Exception exc)
-			{
-				throw exc;
-			}
 			finally
 			{
 				Close();
