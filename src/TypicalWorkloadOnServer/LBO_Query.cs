@@ -87,10 +87,7 @@ namespace TypicalWorkloadOnServer
         /// <returns>Hlaseni o pripadnych chybach</returns>
         public StringBuilder LoadQueryWithParamsAll(out DataTable dt)
         {
-            StringBuilder sb = new StringBuilder();
-
-            sb = Query.LoadQueryWithParamsAll(out dt);
-            return sb;
+            return Query.LoadQueryWithParamsAll(out dt);
         }
     }
 }

@@ -1,12 +1,10 @@
 using System;
 using System.Data;
 using System.Linq;
-using System.Web;
 using System.Text;
 using ParametrizedQuery;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using TypicalWorkloadOnServer;
 
 namespace TypicalWorkloadOnServer
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Media;
-using System.Web;
 
 namespace TypicalWorkloadOnServer
 {
