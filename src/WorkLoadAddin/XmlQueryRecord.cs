@@ -42,22 +42,22 @@ namespace WorkLoadAddin {
         // @desc Ověří zda se daný seznam parametrů nenachází ve stávajícím seznamu parametrů
         // @return True pokud vals je ve Parameters, jinak false
         public bool IsListOfValExists(List<string> vals) {
-            // paramsS counts matching positions in one stored list and is reset for the next. vals
+            // matchCount counts matching positions in one stored list and is reset for the next. vals
             // must be at least as long as every stored list, or vals[j] throws. An empty stored
             // list counts as a match.
-            var paramsS = 0;
+            var matchCount = 0;
             for (int i = 0; i < Parameters.Count; i++) {
                 for (int j = 0; j < Parameters[i].Count; j++) {
                     if (Parameters[i][j].Equals(vals[j]))
-                        paramsS++;
+                        matchCount++;
                 }
                 
                 // A match needs every position equal, so for a stored ["a","b"] and vals
                 // ["a","b","c"] the result is true, because extra values in vals are ignored.
-                if (paramsS == Parameters[i].Count)
+                if (matchCount == Parameters[i].Count)
                     return true;
 
-                paramsS = 0;
+                matchCount = 0;
 
             }
 
