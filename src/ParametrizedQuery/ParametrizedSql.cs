@@ -351,9 +351,9 @@ namespace ParametrizedQuery
                 { 
                     st.AsText = ""; }
             }
-            // index starts at 1 and is only increased, so this is always index - 1, the number of
-            // parameter names issued.
-            RealParametersCount = ( index == 0 ) ? 0 : index - 1;
+            // index starts at 1 and is only increased, so index - 1 is the number of parameter
+            // names issued.
+            RealParametersCount = index - 1;
         }
 
 
