@@ -92,7 +92,7 @@ namespace ParametrizedQuery
         /// </summary>
         /// <param name="type">Connection string type.</param>
         /// <returns>String value with chosen connection string.</returns>
-        private string GetConnectionString(ConnectionStringType type)
+        public static string GetConnectionString(ConnectionStringType type)
         {
             // A name missing from configuration makes the indexer return null, and this line
             // throws a NullReferenceException.

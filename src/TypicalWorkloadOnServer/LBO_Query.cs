@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text;
 using ParametrizedQuery;
 using System.Data;
-using System.Configuration;
 
 namespace TypicalWorkloadOnServer
 {
@@ -22,7 +21,7 @@ namespace TypicalWorkloadOnServer
         /// </summary>
         public static string ConnectionString
         {
-            get { return ConfigurationManager.ConnectionStrings[ConnectionStringType.TypicalWorkloadDB.ToString()].ConnectionString; }
+            get { return Database.GetConnectionString(ConnectionStringType.TypicalWorkloadDB); }
         }
 
         public LBO_Query()
